@@ -1,7 +1,6 @@
-using LORREVEXLog;
 using System;
 using System.Data;
-using LORREVEXDrivers;
+using LORREVEXDriver;
 using LORREVEXDatabase;
 using MSSDUtils;
 

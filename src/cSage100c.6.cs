@@ -1,4 +1,4 @@
-using MSSDatabase;
+using LORREVEXDatabase;
 using MSSDUtils;
 using System;
 using System.Data;

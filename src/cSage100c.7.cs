@@ -5,51 +5,51 @@ using System.Data;
 
 namespace MivaLin
 {
-    public class cSage100c
+    public partial class cSage100c
     {
         static string Base100c = "Sage1GCOApi10.Base100C";
 
-        static Type objsage100c = Type.GetTypeFromProgID(Base100c);
+        static Type objsage100c = Type.GetTypeFromProgID(Base100c) ?? Type.GetType(Base100c + ", Sage1GCOApi10");
         public static dynamic App_100c = Activator.CreateInstance(objsage100c);
 
         static string DocumentoComercial = "Sage1GCOApi10.DocumentoComercial";
-        static Type DocComercial100c = Type.GetTypeFromProgID(DocumentoComercial);
+        static Type DocComercial100c = Type.GetTypeFromProgID(DocumentoComercial) ?? Type.GetType(DocumentoComercial + ", Sage1GCOApi10");
 
         static string DocumentosLin = "Sage1GCOApi10.DocumentosGcLin";
-        static Type DocComercialLin100c = Type.GetTypeFromProgID(DocumentosLin);
+        static Type DocComercialLin100c = Type.GetTypeFromProgID(DocumentosLin) ?? Type.GetType(DocumentosLin + ", Sage1GCOApi10");
 
         static string LotesLinha = "Sage1GCOApi10.LotesLinha";
-        static Type DocComercialLote100c = Type.GetTypeFromProgID(LotesLinha);
+        static Type DocComercialLote100c = Type.GetTypeFromProgID(LotesLinha) ?? Type.GetType(LotesLinha + ", Sage1GCOApi10");
 
         static string Clientes = "Sage1GCOApi10.Clientes";
-        static Type Cliente100c = Type.GetTypeFromProgID(Clientes);
+        static Type Cliente100c = Type.GetTypeFromProgID(Clientes) ?? Type.GetType(Clientes + ", Sage1GCOApi10");
 
         static string DocFinan = "Sage1GCOApi10.DocumentoFinanceiro";
-        static Type DocFinanceiro100c = Type.GetTypeFromProgID(DocFinan);
+        static Type DocFinanceiro100c = Type.GetTypeFromProgID(DocFinan) ?? Type.GetType(DocFinan + ", Sage1GCOApi10");
 
         static string DocumentosCcLin = "Sage1GCOApi10.DocumentosCcLin";
-        static Type DocFinanceiroLin100c = Type.GetTypeFromProgID(DocumentosCcLin);
+        static Type DocFinanceiroLin100c = Type.GetTypeFromProgID(DocumentosCcLin) ?? Type.GetType(DocumentosCcLin + ", Sage1GCOApi10");
 
         static string Armazem = "Sage1GCOApi10.ArtigosArmazens";
-        static Type ArtArmazem100c = Type.GetTypeFromProgID(Armazem);
+        static Type ArtArmazem100c = Type.GetTypeFromProgID(Armazem) ?? Type.GetType(Armazem + ", Sage1GCOApi10");
 
         static string bancos = "Sage1GCOApi10.Bancos";
-        static Type Bancos100c = Type.GetTypeFromProgID(bancos);
+        static Type Bancos100c = Type.GetTypeFromProgID(bancos) ?? Type.GetType(bancos + ", Sage1GCOApi10");
 
         static string DocumentosContabilistico = "Sage1GCOApi10.DocumentoContabilistico";
-        static Type DocContab100c = Type.GetTypeFromProgID(DocumentosContabilistico);
+        static Type DocContab100c = Type.GetTypeFromProgID(DocumentosContabilistico) ?? Type.GetType(DocumentosContabilistico + ", Sage1GCOApi10");
 
         static string fornecedores = "Sage1GCOApi10.Fornecedores";
-        static Type Fornecedor100c = Type.GetTypeFromProgID(fornecedores);
+        static Type Fornecedor100c = Type.GetTypeFromProgID(fornecedores) ?? Type.GetType(fornecedores + ", Sage1GCOApi10");
 
         static string unidades_100c = "Sage1GCOApi10.Unidades";
-        static Type unidades = Type.GetTypeFromProgID(unidades_100c);
+        static Type unidades = Type.GetTypeFromProgID(unidades_100c) ?? Type.GetType(unidades_100c + ", Sage1GCOApi10");
 
         static string Artigos = "Sage1GCOApi10.Artigos";
-        static Type Artigos100c = Type.GetTypeFromProgID(Artigos);
+        static Type Artigos100c = Type.GetTypeFromProgID(Artigos) ?? Type.GetType(Artigos + ", Sage1GCOApi10");
 
         static string MeiosPag = "Sage1GCOApi10.MeiosPagamento";
-        static Type MeiosPag100 = Type.GetTypeFromProgID(MeiosPag);
+        static Type MeiosPag100 = Type.GetTypeFromProgID(MeiosPag) ?? Type.GetType(MeiosPag + ", Sage1GCOApi10");
 
         /// <summary>
         /// Returns true only when sMsg is still empty at the end; an empty file array returns true

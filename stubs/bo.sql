@@ -1,0 +1,22 @@
+-- Stand-in schema of the BO database (the sync platform's own database): its settings, its
+-- database profiles and its document types.
+CREATE TABLE MSPAR (
+   PARCOD VARCHAR(50) NOT NULL PRIMARY KEY,
+   PARVAL VARCHAR(255)
+);
+
+CREATE TABLE MSDBP (
+   DBPNUM INT NOT NULL PRIMARY KEY,
+   DBPTIP VARCHAR(10),
+   DBPSRV VARCHAR(100),
+   DBPDBN VARCHAR(100),
+   DBPUSR VARCHAR(50),
+   DBPPWD VARCHAR(255)
+);
+
+CREATE TABLE MSDOC (
+   DOCCOD VARCHAR(10) NOT NULL PRIMARY KEY,
+   DOCNOM VARCHAR(50),
+   DOCERP VARCHAR(10),
+   DOCLigaContab INT DEFAULT 0
+);
