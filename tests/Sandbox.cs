@@ -48,6 +48,24 @@ namespace MivaLin.Tests
             Assert.True(cSage100c.pInitAPI(out string msg), msg);
         }
 
+        /// <summary>A row of a table of these columns (space separated), each "" but those given.</summary>
+        public static DataRow Row(string columns, params (string, object)[] values)
+        {
+            var dt = new DataTable();
+            foreach (string column in columns.Split(' '))
+                dt.Columns.Add(column).DefaultValue = "";
+            DataRow row = dt.NewRow();
+            foreach (var (name, value) in values)
+                row[name] = value;
+            dt.Rows.Add(row);
+            return row;
+        }
+
+        /// <summary>The current salesman, his code first.</summary>
+        public static DataRow Salesman(params (string, object)[] values) =>
+            Row("USRCOD USRZona USRSubZona USRSeccao USRpraca USRS50CCodBanco USRS50CCodCaixa USRS50CCodigoConta USRTECNICO USRARMAZEM",
+                values.Length > 0 ? values : new (string, object)[] { ("USRCOD", "V01"), ("USRZona", "NORTE"), ("USRSubZona", "PT"), ("USRSeccao", "1") });
+
         public static void Exec(string file, string sql, params (string, object)[] parameters) => Query(file, sql, parameters);
 
         public static DataTable Query(string file, string sql, params (string, object)[] parameters)
