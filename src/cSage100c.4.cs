@@ -81,7 +81,7 @@ namespace MivaLin
 
                         myMeioPag = Activator.CreateInstance(MeiosPag100);
                         myMeioPag.Ler(drRCP["RCPTIP"].ToString());
-                        if (myMeioPag.DocBancCliente == null) throw new Exception("O tipo de pagamento com o código " + drRCP["DCPTIP"].ToString() + " não existe");
+                        if (myMeioPag.DocBancCliente == null) throw new Exception("O tipo de pagamento com o código " + drRCP["RCPTIP"].ToString() + " não existe");
 
                         // Bank details are filled only when the payment method has a customer bank
                         // document.

@@ -6,3 +6,13 @@ INSERT INTO MSPAR (PARCOD, PARVAL) VALUES
    ('CFGToPCPassword', 'secret'),
    ('CFGMoedaDefault', 'EUR'),
    ('CFGNaoIntegraProspectsNXT', '1');
+
+INSERT INTO MSPAR (PARCOD, PARVAL) VALUES
+   ('CFGBalcaoEmp', '0001'),
+   ('CFGNContaEmp', '000123456789'),
+   ('CFGBancoEmp', 'CGD');
+
+INSERT INTO MSDOC (DOCCOD, DOCNOM, DOCERP, DOCLigaContab) VALUES
+   ('RC', 'Recibo', 'REC', 1),
+   ('FT', 'Fatura', 'FAC', 0),
+   ('NC', 'Nota de crédito', 'NCR', 0);
