@@ -321,11 +321,11 @@ namespace MivaLin
 
                 string sFicheiro = "";
                 sFicheiro = dtSRV["SRVEXR"].ToString() + "_" + dtSRV["SRVSER"].ToString() + "_" + dtSRV["SRVNDC"].ToString() + "_*";
-                Directory.GetFiles(cDatabase.SyncroPath + "\\TR" + iTerminal.ToString("D4") + "\\ToPC\\", sFicheiro);
+                if (!processaAnexos(Directory.GetFiles(cDatabase.SyncroPath + "\\TR" + iTerminal.ToString("D4") + "\\ToPC\\", sFicheiro), dtSRV, out sMsg)) { throw new Exception(sMsg); }
                 sFicheiro = "SRV-" + dtSRV["SRVEXR"].ToString() + "_" + dtSRV["SRVSER"].ToString() + "_" + dtSRV["SRVNDC"].ToString() + "_Sig1*";
-                Directory.GetFiles(cDatabase.SyncroPath + "\\TR" + iTerminal.ToString("D4") + "\\ToPC\\", sFicheiro);
+                if (!processaAnexos(Directory.GetFiles(cDatabase.SyncroPath + "\\TR" + iTerminal.ToString("D4") + "\\ToPC\\", sFicheiro), dtSRV, out sMsg)) { throw new Exception(sMsg); }
                 sFicheiro = "SIT-" + dtSRV["SRVEXR"].ToString() + "_" + dtSRV["SRVSER"].ToString() + "_" + dtSRV["SRVNDC"].ToString() + "_*_Sig1*";
-                Directory.GetFiles(cDatabase.SyncroPath + "\\TR" + iTerminal.ToString("D4") + "\\ToPC\\", sFicheiro);
+                if (!processaAnexos(Directory.GetFiles(cDatabase.SyncroPath + "\\TR" + iTerminal.ToString("D4") + "\\ToPC\\", sFicheiro), dtSRV, out sMsg)) { throw new Exception(sMsg); }
 
                 if (!cDatabase.ERP_CommitTransaction(out sMsg)) { throw new Exception("Erro no commit transação ERP: " + sMsg); }
             }

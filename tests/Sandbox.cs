@@ -19,13 +19,15 @@ namespace MivaLin.Tests
         public readonly string Folder = Directory.CreateTempSubdirectory("mivalin").FullName;
         public string Bo => Path.Combine(Folder, "bo.db");
         public string Erp => Path.Combine(Folder, "erp.db");
+        /// <summary>Terminal 1's attachments, where pServicos looks for them (backslashes and all).</summary>
+        public string ToPC => Folder + "\\TR0001\\ToPC\\";
 
         public Sandbox()
         {
             Exec(Bo, File.ReadAllText(Repo("stubs/bo.sql")));
-            Exec(Erp, File.ReadAllText(Repo("stubs/erp.sql")));
+            Exec(Erp, File.ReadAllText(Repo("stubs/erp.sql")) + File.ReadAllText(Repo("src/U_SIT_U_SMT.sql")));
             foreach (var (name, value) in new[] { ("CFGPathAPI", Folder), ("CFGEmpresa", "erp.db"), ("CFGToPCUserName", "mobile"),
-                ("CFGToPCPassword", "secret"), ("CFGMoedaDefault", "EUR") })
+                ("CFGToPCPassword", "secret"), ("CFGMoedaDefault", "EUR"), ("CFGIVAInc", "0"), ("CFGIVALocal", "1") })
                 SetPar(name, value);
             Exec(Erp, "INSERT INTO UTILIZADORES (LOGIN, PASSWORD) VALUES ('mobile', 'secret')");
             cDatabase.SyncroPath = Folder;
@@ -48,18 +50,23 @@ namespace MivaLin.Tests
             Assert.True(cSage100c.pInitAPI(out string msg), msg);
         }
 
-        /// <summary>A row of a table of these columns (space separated), each "" but those given.</summary>
-        public static DataRow Row(string columns, params (string, object)[] values)
+        /// <summary>A table of these columns (space separated) and rows, each value "" but those given.</summary>
+        public static DataTable Table(string columns, params (string, object)[][] rows)
         {
             var dt = new DataTable();
             foreach (string column in columns.Split(' '))
                 dt.Columns.Add(column).DefaultValue = "";
-            DataRow row = dt.NewRow();
-            foreach (var (name, value) in values)
-                row[name] = value;
-            dt.Rows.Add(row);
-            return row;
+            foreach (var values in rows)
+            {
+                DataRow row = dt.NewRow();
+                foreach (var (name, value) in values)
+                    row[name] = value;
+                dt.Rows.Add(row);
+            }
+            return dt;
         }
+
+        public static DataRow Row(string columns, params (string, object)[] values) => Table(columns, values).Rows[0];
 
         /// <summary>The current salesman, his code first.</summary>
         public static DataRow Salesman(params (string, object)[] values) =>
@@ -76,9 +83,16 @@ namespace MivaLin.Tests
             cmd.CommandText = sql;
             foreach (var (name, value) in parameters)
                 cmd.Parameters.AddWithValue(name, value);
+            using var reader = cmd.ExecuteReader();
             var dt = new DataTable();
-            using (var reader = cmd.ExecuteReader())
-                dt.Load(reader);
+            for (int i = 0; i < reader.FieldCount; i++)
+                dt.Columns.Add(reader.GetName(i), typeof(object));
+            while (reader.Read())
+            {
+                var values = new object[reader.FieldCount];
+                reader.GetValues(values);
+                dt.Rows.Add(values);
+            }
             return dt;
         }
 
@@ -86,6 +100,8 @@ namespace MivaLin.Tests
         {
             cSage100c.pDisposeAPI();
             Directory.Delete(Folder, true);
+            if (Directory.Exists(ToPC))
+                Directory.Delete(ToPC, true);
         }
     }
 }

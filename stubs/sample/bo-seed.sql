@@ -16,3 +16,9 @@ INSERT INTO MSDOC (DOCCOD, DOCNOM, DOCERP, DOCLigaContab) VALUES
    ('RC', 'Recibo', 'REC', 1),
    ('FT', 'Fatura', 'FAC', 0),
    ('NC', 'Nota de crédito', 'NCR', 0);
+
+INSERT INTO MSPAR (PARCOD, PARVAL) VALUES
+   ('CFGIVAInc', '0'),
+   ('CFGIVALocal', '1');
+
+INSERT INTO MSDBP (DBPNUM, DBPTIP, DBPSRV, DBPDBN, DBPUSR, DBPPWD) VALUES (2, '2', 'localhost', 'erp', 'mobile', 'secret');

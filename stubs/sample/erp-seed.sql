@@ -1,3 +1,12 @@
 -- Seed rows of the sample's company database.
 INSERT INTO UTILIZADORES (LOGIN, PASSWORD) VALUES ('mobile', 'secret');
 INSERT INTO MEIOSPAG (CODIGO, DOCBANCCLIENTE) VALUES ('NUM', ''), ('CHQ', 'CHQ'), ('TRF', 'TRF');
+INSERT INTO rgiva (CODIGO, TX1, TX3, TX4) VALUES ('1', 23, 13, 6);
+INSERT INTO CLIENTES (CODIGO, NOME, REGIVA, REGVCT, DESCCOMP, DESCPGT, MODOPGT, GESCNT) VALUES ('C100', 'Hotel Mar', '1', '30D', '10+5', 2, 'TRF', 0);
+INSERT INTO PVENTECN (CODIGO, TECNICO, DESLNORM, DESLEXTR, OBRANORM, OBRAEXTR) VALUES ('T01', 'Rui Matos', 'DESL', 'DESLX', 'MO', 'MOX');
+INSERT INTO Artigos (CODIGO, NOME, ARTOUDES, TAXA, IVA) VALUES
+   ('MO', 'Mão de obra', -1, '', 1),
+   ('DESL', 'Deslocação', -1, '', 1),
+   ('SERV01', 'Limpeza', -1, '', 1),
+   ('PECA01', 'Válvula', 0, '', 1);
+INSERT INTO artarm (ARTIGO, EXISTENC, VLREXIST) VALUES ('PECA01', 10, 55);

@@ -9,8 +9,9 @@ dir=$(realpath -m "$1")
 if [ ! -d "$dir" ]; then
   mkdir -p "$dir"
   cat "$top/stubs/bo.sql" "$here/bo-seed.sql" | sqlite3 "$dir/bo.db"
-  cat "$top/stubs/erp.sql" "$here/erp-seed.sql" | sqlite3 "$dir/erp.db"
+  cat "$top/stubs/erp.sql" "$top/src/U_SIT_U_SMT.sql" "$here/erp-seed.sql" | sqlite3 "$dir/erp.db"
   cp "$here/data.xml" "$dir/"
+  mkdir -p "$dir\\TR0001\\ToPC\\"
 fi
 cd "$dir"
 dotnet run --project "$top/example" -- "$dir" "${@:2}"
