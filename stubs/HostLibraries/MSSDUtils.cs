@@ -61,7 +61,7 @@ namespace MSSDUtils
         /// <summary>A date of the sync data, yyyyMMdd with an optional HHmmss.</summary>
         public static DateTime sysLORREVEXDateToDateTime(string s)
         {
-            DateTime.TryParseExact(s, new[] { "yyyyMMdd", "yyyyMMddHHmm", "yyyyMMddHHmmss" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime d);
+            DateTime.TryParseExact(s, new[] { "yyyyMMdd", "yyyyMMddHHmmss" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime d);
             return d;
         }
 
