@@ -8,7 +8,7 @@ namespace MivaLin.Tests
     {
         const string Columns = "CLICOD CLINOM CLIMOR CLILOC CLICPT CLINCT CLIPLA CLIPRC CLITEL CLITLM CLIFAX CLICVD CLIEML CLIOBS CLITDC CLINIB CLIIVA CLIACL CLIZON CLITIP CLITPC";
 
-        static DataRow Cli(params (string, object)[] values) =>
+        internal static DataRow Cli(params (string, object)[] values) =>
             Sandbox.Row(Columns, new (string, object)[] { ("CLICOD", "C1"), ("CLINOM", "Oficina"), ("CLIPRC", "1") }.Concat(values).ToArray());
 
         static DataRow Stored(Sandbox box, string table, string code) =>

@@ -17,13 +17,14 @@ namespace MivaLin.Tests
         {
             var box = new Sandbox();
             Sandbox.Exec(box.Erp, @"INSERT INTO rgiva (CODIGO, TX1, TX3, TX4) VALUES ('1', 23, 13, 6);
-                INSERT INTO CLIENTES (CODIGO, NOME, REGIVA, REGVCT, DESCCOMP, DESCPGT, MODOPGT) VALUES ('C100', 'Hotel', '1', '30D', '10+5', 2, 'TRF');
                 INSERT INTO PVENTECN (CODIGO, TECNICO, DESLNORM, DESLEXTR, OBRANORM, OBRAEXTR) VALUES ('T01', 'Rui', 'DESL', 'DESLX', 'MO', 'MOX');
                 INSERT INTO Artigos (CODIGO, NOME, ARTOUDES, TAXA, IVA) VALUES ('MO', 'Mão de obra', -1, '', 1), ('DESL', 'Deslocação', -1, '', 1),
                     ('MOX', 'Mão de obra extra', -1, '', 1), ('DESLX', 'Deslocação extra', -1, '', 1), ('SERV', 'Limpeza', -1, '', 2), ('PECA', 'Válvula', 0, '', 1);
                 INSERT INTO artarm (ARTIGO, EXISTENC, VLREXIST) VALUES ('PECA', 10, 55);");
             Directory.CreateDirectory(box.ToPC);
             box.SignIn();
+            DataRow customer = CustomerTests.Cli(("CLICOD", "C100"), ("CLIIVA", "1"), ("CLICVD", "30D"), ("CLITDC", "7+3"));
+            Assert.True(cSage100c.pCliente(customer, Sandbox.Salesman(), out string msg), msg);
             return box;
         }
 
@@ -60,7 +61,7 @@ namespace MivaLin.Tests
             Assert.True(Servico(Srv(), Seq(1), Sit(), Technician(), out string msg), msg);
 
             DataRow cab = Sandbox.Query(box.Erp, "SELECT * FROM DOCOBCAB").Rows.Cast<DataRow>().Single();
-            Assert.Equal(new object[] { "SRV", 5L, "C100", "V01", "2026-12-13", "09:30:00", "2026-12-13 09:30:00", "PD", 14.5, 2026L, "CALD01", "SN-778", "2024-03-01" },
+            Assert.Equal(new object[] { "SRV", 5L, "C100", "V01", "2026-12-13", "09:30:00", "2026-12-13 09:30:00", "PD", 9.79, 2026L, "CALD01", "SN-778", "2024-03-01" },
                 new[] { "TPDOC", "NNUMDOC", "TERCEIRO", "VENDEDOR", "DATA", "HOURNEW", "SYSTEMENTRYDATE", "STATUS", "DESCCAB", "ANO", "ARTIGO", "NUMSER", "INSTAL" }.Select(c => cab[c]));
             DataRow sit = Sandbox.Query(box.Erp, "SELECT * FROM U_SIT").Rows.Cast<DataRow>().Single();
             Assert.Equal(("Reparação", "1", "ok", "feito"), ((string)sit["SITDSC"], (string)sit["SITTER"], (string)sit["SITAC1"], (string)sit["SITAC2"]));
@@ -76,11 +77,11 @@ namespace MivaLin.Tests
         public void UpdatesTheSameSheetWithoutRepeatingALine()
         {
             using var box = SignedIn();
-            Assert.True(Servico(Srv(), Seq(1), Sit(), Technician(), out string msg), msg);
-            Assert.True(Servico(Srv(("SRVSTS", "F"), ("SRVOBS", "Concluído")), Seq(1), Sit("Substituição"), Technician(), out msg), msg);
+            Assert.True(Servico(Srv(("SRVSER", "OB.7"), ("SRVHRR", "")), Seq(1), Sit(), Technician(), out string msg), msg);
+            Assert.True(Servico(Srv(("SRVSER", "OB.7"), ("SRVSTS", "F"), ("SRVOBS", "Concluído")), Seq(1), Sit("Substituição"), Technician(), out msg), msg);
 
             DataRow cab = Sandbox.Query(box.Erp, "SELECT * FROM DOCOBCAB").Rows.Cast<DataRow>().Single();
-            Assert.Equal(("CN", "Concluído"), ((string)cab["STATUS"], (string)cab["OBSERV"]));
+            Assert.Equal(("OB", "7", "CN", "Concluído", DBNull.Value, "09:30:00"), ((string)cab["TPDOC"], (string)cab["SERIE"], (string)cab["STATUS"], (string)cab["OBSERV"], cab["HOURNEW"], cab["HOURUPD"]));
             Assert.Equal("Substituição", Sandbox.Query(box.Erp, "SELECT SITDSC FROM U_SIT").Rows.Cast<DataRow>().Single()[0]);
             Assert.Equal((6L, 6L), (Count(box, "U_SMT"), Count(box, "DOCOBLIN")));
         }
