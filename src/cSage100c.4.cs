@@ -39,10 +39,11 @@ namespace MivaLin
                     (short)cConversions.sysStringToInt(cStrings.sysLeft(dtRCC["RCCDTA"].ToString(), 4))) == 0)
                 {
                     // An existing receipt is only removed when it is flagged as cancelled; in that
-                    // case nothing is rebuilt and the method returns success.
+                    // case nothing is rebuilt and the method returns success once the ERP removes it.
                     if (dtRCC["RCCANU"].ToString() == "S")
                     {
-                        cabTMP.Remover();
+                        if (cabTMP.Remover() != 0)
+                            throw new Exception("Erro a anular o recibo (" + cabTMP.UltimaMensagem() + ")");
                         cabTMP = null;
                     }
                     else
@@ -80,8 +81,7 @@ namespace MivaLin
                         cabTMP.cab.ModoDePagamento = drRCP["RCPTIP"].ToString();
 
                         myMeioPag = Activator.CreateInstance(MeiosPag100);
-                        myMeioPag.Ler(drRCP["RCPTIP"].ToString());
-                        if (myMeioPag.DocBancCliente == null) throw new Exception("O tipo de pagamento com o código " + drRCP["RCPTIP"].ToString() + " não existe");
+                        if (myMeioPag.Ler(drRCP["RCPTIP"].ToString()) != 0 || myMeioPag.DocBancCliente == null) throw new Exception("O tipo de pagamento com o código " + drRCP["RCPTIP"].ToString() + " não existe");
 
                         // Bank details are filled only when the payment method has a customer bank
                         // document.

@@ -78,6 +78,10 @@ namespace MivaLin.Tests
             Assert.True(Recibo(Rcc(), lines, new DataRow[0], Sandbox.Salesman(), out string msg), msg);
             Assert.False(Recibo(Rcc(), lines, new DataRow[0], Sandbox.Salesman(), out msg));
             Assert.Equal("Recibo já existe", msg);
+            Sandbox.Exec(box.Erp, "CREATE TRIGGER RECUSA BEFORE UPDATE ON DOCFIN_CAB BEGIN SELECT RAISE(IGNORE); END");
+            Assert.False(Recibo(Rcc(("RCCANU", "S")), lines, new DataRow[0], Sandbox.Salesman(), out msg));
+            Assert.Equal(("Erro a anular o recibo (O documento não existe)", 0L), (msg, Header(box, "10")["ANULADO"]));
+            Sandbox.Exec(box.Erp, "DROP TRIGGER RECUSA");
             Assert.True(Recibo(Rcc(("RCCANU", "S")), lines, new DataRow[0], Sandbox.Salesman(), out msg), msg);
             Assert.Equal(1L, Header(box, "10")["ANULADO"]);
 
