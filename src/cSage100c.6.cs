@@ -173,7 +173,7 @@ namespace MivaLin
                                         if (cConversions.sysStringToInt(line["SMTLEQ"].ToString()) != 0)
                                         {
                                             string iUltimaLinha = cDatabase.ERP_RunQryWithResult(string.Format("select (ISNULL(MAX(NUMLINHA),0) + 1) from docoblin WITH (nolock) where tpdocum={0} and serie = {1} and nnumdoc = {2} and ANO=Year({3})", cStrings.sysQuotedStr(sEXR), cStrings.sysQuotedStr(sSER), cConversions.sysStringToInt(line["SMTNDC"].ToString()), cStrings.sysQuotedStr(dtSRV["SRVDTR"].ToString())), out sMsg).Rows[0][0].ToString();
-                                            DataTable dt2 = cDatabase.ERP_RunQryWithResult("select CASE Artigos.IVA WHEN 1 THEN rgiva.TX1 WHEN 2 THEN rgiva.TX3 WHEN 3 THEN rgiva.TX4 WHEN 4 THEN rgiva.TX4 END as taxaIva from artigos, rgiva, clientes WITH (nolock) where rgiva.codigo = clientes.regiva and artigos.codigo = " + cStrings.sysQuotedStr(line["SMTART"].ToString()) + " and clientes.codigo = " + cStrings.sysQuotedStr(dtSRV["SRVCLI"].ToString()), out sMsg);
+                                            DataTable dt2 = cDatabase.ERP_RunQryWithResult("select CASE Artigos.IVA WHEN 1 THEN rgiva.TX1 WHEN 2 THEN rgiva.TX2 WHEN 3 THEN rgiva.TX3 WHEN 4 THEN rgiva.TX4 END as taxaIva from artigos, rgiva, clientes WITH (nolock) where rgiva.codigo = clientes.regiva and artigos.codigo = " + cStrings.sysQuotedStr(line["SMTART"].ToString()) + " and clientes.codigo = " + cStrings.sysQuotedStr(dtSRV["SRVCLI"].ToString()), out sMsg);
 
                                             if (dt2 != null && dt2.Rows.Count > 0)
                                             {
@@ -205,7 +205,7 @@ namespace MivaLin
                                         if (cConversions.sysStringToInt(line["SMTLEQ"].ToString()) != 0)
                                         {
                                             string iUltimaLinha = cDatabase.ERP_RunQryWithResult(string.Format("select (ISNULL(MAX(NUMLINHA),0) + 1) from docoblin WITH (nolock) where tpdocum={0} and serie = {1} and nnumdoc = {2} and ANO=Year({3})", cStrings.sysQuotedStr(sEXR), cStrings.sysQuotedStr(sSER), cConversions.sysStringToInt(line["SMTNDC"].ToString()), cStrings.sysQuotedStr(dtSRV["SRVDTR"].ToString())), out sMsg).Rows[0][0].ToString();
-                                            DataTable dt2 = cDatabase.ERP_RunQryWithResult("select CASE Artigos.IVA WHEN 1 THEN rgiva.TX1 WHEN 2 THEN rgiva.TX3 WHEN 3 THEN rgiva.TX4 WHEN 4 THEN rgiva.TX4 END as taxaIva from artigos, rgiva, clientes WITH (nolock) where rgiva.codigo = clientes.regiva and artigos.codigo = " + cStrings.sysQuotedStr(line["SMTART"].ToString()) + " and clientes.codigo = " + cStrings.sysQuotedStr(dtSRV["SRVCLI"].ToString()), out sMsg);
+                                            DataTable dt2 = cDatabase.ERP_RunQryWithResult("select CASE Artigos.IVA WHEN 1 THEN rgiva.TX1 WHEN 2 THEN rgiva.TX2 WHEN 3 THEN rgiva.TX3 WHEN 4 THEN rgiva.TX4 END as taxaIva from artigos, rgiva, clientes WITH (nolock) where rgiva.codigo = clientes.regiva and artigos.codigo = " + cStrings.sysQuotedStr(line["SMTART"].ToString()) + " and clientes.codigo = " + cStrings.sysQuotedStr(dtSRV["SRVCLI"].ToString()), out sMsg);
 
                                             if (dt2 != null && dt2.Rows.Count > 0)
                                             {
@@ -238,20 +238,20 @@ namespace MivaLin
                                         {
                                             string iUltimaLinha = cDatabase.ERP_RunQryWithResult(string.Format("select (ISNULL(MAX(NUMLINHA),0) + 1) from docoblin WITH (nolock) where tpdocum={0} and serie = {1} and nnumdoc = {2} and ANO=Year({3})", cStrings.sysQuotedStr(sEXR), cStrings.sysQuotedStr(sSER), cConversions.sysStringToInt(line["SMTNDC"].ToString()), cStrings.sysQuotedStr(dtSRV["SRVDTR"].ToString())), out sMsg).Rows[0][0].ToString();
 
-                                            DataTable dt3 = cDatabase.ERP_RunQryWithResult("select EXISTENC, VLREXIST from artarm WITH (nolock) where artigo = " + cStrings.sysQuotedStr(line["SMTART"].ToString()), out sMsg);
+                                            DataTable dt3 = cDatabase.ERP_RunQryWithResult("select EXISTENC, VLREXIST from artarm WITH (nolock) where artigo = " + cStrings.sysQuotedStr(line["SMTART"].ToString()) + " and armazem = " + cStrings.sysQuotedStr(drCurrentSalesman["USRARMAZEM"].ToString()), out sMsg);
 
                                             if (dt3 != null && dt3.Rows.Count > 0)
                                             {
                                                 double dvlex = cConversions.sysStringToDouble(dt3.Rows[0]["VLREXIST"].ToString());
                                                 dExis = cConversions.sysStringToDouble(dt3.Rows[0]["EXISTENC"].ToString());
-                                                dCusto = dvlex / dExis * cConversions.sysStringToDouble(line["SMTQTD"].ToString());
+                                                dCusto = dExis == 0 ? 0 : dvlex / dExis * cConversions.sysStringToDouble(line["SMTQTD"].ToString());
                                             }
                                             else
                                             {
                                                 throw new Exception(string.Format("ERRO: Artigo {0} não existe na tabela ARTARM", line["SMTART"].ToString()));
                                             }
 
-                                            DataTable dt2 = cDatabase.ERP_RunQryWithResult("select CASE Artigos.IVA WHEN 1 THEN rgiva.TX1 WHEN 2 THEN rgiva.TX3 WHEN 3 THEN rgiva.TX4 WHEN 4 THEN rgiva.TX4 END as taxaIva from artigos, rgiva, clientes WITH (nolock) where rgiva.codigo = clientes.regiva and artigos.codigo = " + cStrings.sysQuotedStr(line["SMTART"].ToString()) + " and clientes.codigo = " + cStrings.sysQuotedStr(dtSRV["SRVCLI"].ToString()), out sMsg);
+                                            DataTable dt2 = cDatabase.ERP_RunQryWithResult("select CASE Artigos.IVA WHEN 1 THEN rgiva.TX1 WHEN 2 THEN rgiva.TX2 WHEN 3 THEN rgiva.TX3 WHEN 4 THEN rgiva.TX4 END as taxaIva from artigos, rgiva, clientes WITH (nolock) where rgiva.codigo = clientes.regiva and artigos.codigo = " + cStrings.sysQuotedStr(line["SMTART"].ToString()) + " and clientes.codigo = " + cStrings.sysQuotedStr(dtSRV["SRVCLI"].ToString()), out sMsg);
 
                                             if (dt2 != null && dt2.Rows.Count > 0)
                                             {

@@ -16,11 +16,11 @@ namespace MivaLin.Tests
         static Sandbox SignedIn()
         {
             var box = new Sandbox();
-            Sandbox.Exec(box.Erp, @"INSERT INTO rgiva (CODIGO, TX1, TX3, TX4) VALUES ('1', 23, 13, 6);
+            Sandbox.Exec(box.Erp, @"INSERT INTO rgiva (CODIGO, TX1, TX2, TX3, TX4) VALUES ('1', 23, 13, 6, 0);
                 INSERT INTO PVENTECN (CODIGO, TECNICO, DESLNORM, DESLEXTR, OBRANORM, OBRAEXTR) VALUES ('T01', 'Rui', 'DESL', 'DESLX', 'MO', 'MOX');
                 INSERT INTO Artigos (CODIGO, NOME, ARTOUDES, TAXA, IVA) VALUES ('MO', 'Mão de obra', -1, '', 1), ('DESL', 'Deslocação', -1, '', 1),
-                    ('MOX', 'Mão de obra extra', -1, '', 1), ('DESLX', 'Deslocação extra', -1, '', 1), ('SERV', 'Limpeza', -1, '', 2), ('PECA', 'Válvula', 0, '', 1);
-                INSERT INTO artarm (ARTIGO, EXISTENC, VLREXIST) VALUES ('PECA', 10, 55);");
+                    ('MOX', 'Mão de obra extra', -1, '', 1), ('DESLX', 'Deslocação extra', -1, '', 1), ('SERV', 'Limpeza', -1, '', 2), ('PECA', 'Válvula', 0, '', 1), ('JUNTA', 'Junta', 0, '', 3);
+                INSERT INTO artarm (ARTIGO, ARMAZEM, EXISTENC, VLREXIST) VALUES ('PECA', 'A0', 0, 0), ('PECA', 'A1', 10, 55), ('JUNTA', 'A1', 0, 0);");
             Directory.CreateDirectory(box.ToPC);
             box.SignIn();
             DataRow customer = CustomerTests.Cli(("CLICOD", "C100"), ("CLIIVA", "1"), ("CLICVD", "30D"), ("CLITDC", "7+3"));
@@ -42,7 +42,7 @@ namespace MivaLin.Tests
                 ("SMTQTD", quantity), ("SMTPUN", "30"), ("SMTTD1", td1), ("SMTTD2", td2), ("SMTUND", "UN") };
 
         static readonly DataTable Materials = Sandbox.Table(SmtColumns, Smt("1", "MO", "2", "10", "5"), Smt("2", "DESL", "1"), Smt("3", "MOX", "1"),
-            Smt("4", "DESLX", "1"), Smt("5", "SERV", "1"), Smt("6", "PECA", "2", "5"));
+            Smt("4", "DESLX", "1"), Smt("5", "SERV", "1"), Smt("6", "PECA", "2", "5"), Smt("7", "JUNTA", "1"));
 
         static DataRow[] Seq(int count) =>
             Sandbox.Table(SeqColumns, Enumerable.Repeat(new (string, object)[] { ("SEQEQP", "CALD01"), ("SEQESN", "SN-778"), ("SEQEDI", "20240301") }, count).ToArray()).Select();
@@ -65,12 +65,12 @@ namespace MivaLin.Tests
                 new[] { "TPDOC", "NNUMDOC", "TERCEIRO", "VENDEDOR", "DATA", "HOURNEW", "SYSTEMENTRYDATE", "STATUS", "DESCCAB", "ANO", "ARTIGO", "NUMSER", "INSTAL" }.Select(c => cab[c]));
             DataRow sit = Sandbox.Query(box.Erp, "SELECT * FROM U_SIT").Rows.Cast<DataRow>().Single();
             Assert.Equal(("Reparação", "1", "ok", "feito"), ((string)sit["SITDSC"], (string)sit["SITTER"], (string)sit["SITAC1"], (string)sit["SITAC2"]));
-            Assert.Equal(6L, Count(box, "U_SMT"));
+            Assert.Equal(7L, Count(box, "U_SMT"));
 
             var lines = Sandbox.Query(box.Erp, "SELECT NUMLINHA, TPLINHA, ARTIGO, HORAKMS, TXDESC, VLMOVSTK, ARMAZEM, IVA FROM DOCOBLIN ORDER BY NUMLINHA").Rows.Cast<DataRow>()
                 .Select(r => string.Join(" ", r.ItemArray.Select(v => Convert.ToString(v, CultureInfo.InvariantCulture))));
             Assert.Equal(new[] { "1 3 MO 1 14.5 0  23", "2 3 DESL 2 0 0  23", "3 3 MOX 3 0 0  23", "4 3 DESLX 4 0 0  23",
-                "5 2 SERV 0 0 0  13", "6 1 PECA 0 5 11 A1 23" }, lines);
+                "5 2 SERV 0 0 0  13", "6 1 PECA 0 5 11 A1 23", "7 1 JUNTA 0 0 0 A1 6" }, lines);
         }
 
         [Fact]
@@ -83,7 +83,7 @@ namespace MivaLin.Tests
             DataRow cab = Sandbox.Query(box.Erp, "SELECT * FROM DOCOBCAB").Rows.Cast<DataRow>().Single();
             Assert.Equal(("OB", "7", "CN", "Concluído", DBNull.Value, "09:30:00"), ((string)cab["TPDOC"], (string)cab["SERIE"], (string)cab["STATUS"], (string)cab["OBSERV"], cab["HOURNEW"], cab["HOURUPD"]));
             Assert.Equal("Substituição", Sandbox.Query(box.Erp, "SELECT SITDSC FROM U_SIT").Rows.Cast<DataRow>().Single()[0]);
-            Assert.Equal((6L, 6L), (Count(box, "U_SMT"), Count(box, "DOCOBLIN")));
+            Assert.Equal((7L, 7L), (Count(box, "U_SMT"), Count(box, "DOCOBLIN")));
         }
 
         [Fact]
