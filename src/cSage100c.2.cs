@@ -22,9 +22,9 @@ namespace MivaLin
             {
                 oFor = Activator.CreateInstance(Fornecedor100c);
                 string sFornecedorID = dtCLI["CLICOD"].ToString();
-                // Substring(0, 2) throws when the code is shorter than two characters; that error
-                // ends up in sMsg. Example: "f.123" becomes "123", since the check ignores case.
-                if (sFornecedorID.Substring(0, 2).ToUpper() == "F.")
+                // Example: "f.123" becomes "123", since the check ignores case; a code shorter
+                // than two characters is kept as it is.
+                if (cStrings.sysLeft(sFornecedorID, 2).ToUpper() == "F.")
                 {
                     sFornecedorID = sFornecedorID.Substring(2, sFornecedorID.Length - 2);
                 }

@@ -84,8 +84,8 @@ namespace MivaLin.Tests
             Assert.Equal(("Armazém", "PT"), ((string)row["NOME"], (string)row["PAÍS"]));
             Assert.Equal(1L, Sandbox.Query(box.Erp, "SELECT COUNT(1) FROM FORNECEDORES").Rows[0][0]);
 
-            Assert.False(cSage100c.pFornecedor(Cli(("CLICOD", "F")), Sandbox.Salesman(), out msg));
-            Assert.NotEqual("", msg);
+            Assert.True(cSage100c.pFornecedor(Cli(("CLICOD", "F")), Sandbox.Salesman(), out msg), msg);
+            Assert.Equal("Oficina", Stored(box, "FORNECEDORES", "F")["NOME"]);
         }
     }
 }
