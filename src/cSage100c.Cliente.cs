@@ -58,7 +58,7 @@ namespace MivaLin {
                dwS100Cli.ZONAGE = drCurrentSalesman["USRZona"].ToString();
             }
             dwS100Cli.PAIS = drCurrentSalesman["USRSubZona"].ToString();
-            dwS100Cli.SitioDaEmpresa = cStrings.sysExtractString(dtCLI["CLIACL"].ToString(), 12, cStrings.sMSSSEPACL).Replace(cStrings.sMSSETX.ToString(), "").ToString();
+            dwS100Cli.SitioDaEmpresa = cStrings.sysExtractString(dtCLI["CLIACL"].ToString(), 12, cStrings.sMSSSEPACL).Replace(cStrings.sMSSETX.ToString(), "");
             // The comparison here is upper-cased, while the earlier prospect check compares CLITIP
             // case-sensitively.
             if (dtCLI["CLITIP"].ToString().ToUpper() == "P") {

@@ -50,7 +50,7 @@ namespace MivaLin
                 oFor.Moeda = LORREVEXDatabase.cDatabase.pGetParValue("CFGMoedaDefault");
 
                 oFor.PAÍS = drCurrentSalesman["USRSubZona"].ToString();
-                oFor.SitioDaEmpresa= cStrings.sysExtractString(dtCLI["CLIACL"].ToString(), 12, cStrings.sMSSSEPACL).Replace(cStrings.sMSSETX.ToString(), "").ToString();
+                oFor.SitioDaEmpresa= cStrings.sysExtractString(dtCLI["CLIACL"].ToString(), 12, cStrings.sMSSSEPACL).Replace(cStrings.sMSSETX.ToString(), "");
 
                 // Validation runs before either write, so an invalid record is never altered or
                 // inserted.

@@ -21,10 +21,10 @@ namespace MivaLin
       try
       {
 
-        (App_100c as dynamic).PercLOG = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\";
-        (App_100c as dynamic).PercIni = cDatabase.pGetParValue("CFGPathAPI");
-        (App_100c as dynamic).Empresa = cDatabase.pGetParValue("CFGEmpresa");
-        (App_100c as dynamic).Login = cDatabase.pGetParValue("CFGToPCUserName");
+        App_100c.PercLOG = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\";
+        App_100c.PercIni = cDatabase.pGetParValue("CFGPathAPI");
+        App_100c.Empresa = cDatabase.pGetParValue("CFGEmpresa");
+        App_100c.Login = cDatabase.pGetParValue("CFGToPCUserName");
         string Encryptedpw = cDatabase.pGetParValue("CFGToPCPassword");
         // A password stored with the "ENCRYPTED:" prefix is decrypted after the prefix is cut off.
         // Any other value is passed through as plain text.
@@ -32,13 +32,12 @@ namespace MivaLin
         {
           string pass;
           cEncryption.Decrypt_LORREVEX(cStrings.sysMiddle(Encryptedpw, "ENCRYPTED:".Length), cDatabase.sEncryptionPassword, "PASSWORD_HASH_PLACEHOLDER", out pass, out sMsg);
-          (App_100c as dynamic).Password = pass;
+          App_100c.Password = pass;
         }
-        else (App_100c as dynamic).Password = Encryptedpw;
+        else App_100c.Password = Encryptedpw;
 
-        (App_100c as dynamic).Api_Debug = true;
-        int iRetorno;
-        iRetorno = (App_100c as dynamic).Iniciar();
+        App_100c.Api_Debug = true;
+        int iRetorno = App_100c.Iniciar();
 
         // Iniciar reports failure with a non-zero code, and that code is copied into the message.
         if (iRetorno != 0)

@@ -16,11 +16,11 @@ namespace MivaLin
         public static bool pServicos(DataRow dtSRV, DataRow[] dtSEQ, DataRow[] dtSIT, DataTable dtSMT, DataTable dtSLN, DataRow drCurrentSalesman, string sMSSProductVersion, int iTerminal, out string sMsg)
         {
             sMsg = "";
-            string sSQL = "", sSQLMOLDesp = "", sSQLDoc = "", sSQLData = "", sSQLHorIns = "", sSQLHorA = "null", sSQLHorD = "";
-            string sSQLIns_U_SIT = "", sSQLIns_U_SLT = "", sSQLIns_U_SMT = "", sSQLIns = "", sSQLEdit = "", sSQLDocObLin = "";
+            string sSQL = "", sSQLData = "", sSQLHorIns = "", sSQLHorA = "null", sSQLHorD = "";
+            string sSQLIns_U_SIT = "", sSQLIns_U_SMT = "", sSQLIns = "", sSQLEdit = "", sSQLDocObLin = "";
             string sInst = "null", sGarantia = "null", sDescCab = "0", sStatus = "";
             string sEXR = "", sSER = "", sERB = "", sERB2 = "", sDocObLin = "", sSITValues = "";
-            string sTecnico = "", sDesloc = "", sETar = "", sNTar = "", sOETar = "";
+            string sTecnico = "";
             string sCodTecNormal = "", sCodTecExtra = "", sCodObraNormal = "", sCodObraExtra = "";
             int iSM = 0, TipoMao = 0;
             try
@@ -283,8 +283,7 @@ namespace MivaLin
                         if (cConversions.sysStringToInt(cDatabase.ERP_RunQryWithResult(string.Format("SELECT COUNT (1) FROM U_SIT WITH (nolock) WHERE SITEXR={0} AND SITSER={1} AND SITNDC={2} AND SITLIN={3} AND SITTER={4}", cStrings.sysQuotedStr(row["SITEXR"].ToString()), cStrings.sysQuotedStr(row["SITSER"].ToString()), cConversions.sysStringToInt(row["SITNDC"].ToString()), cConversions.sysStringToInt(row["SITLIN"].ToString()), cStrings.sysQuotedStr(iTerminal.ToString())), out sMsg).Rows[0][0].ToString()) > 0)
                         {
                             //actualiza U_SIT
-                            string sSQLUpd_U_SIT = "";
-                            sSQLUpd_U_SIT = "UPDATE U_SIT SET SITLEQ = " + cStrings.sysQuotedStr(row["SITLEQ"].ToString()) + ", SITDSC = " + cStrings.sysQuotedStr(row["SITDSC"].ToString()) + ", SITEQP = " + cStrings.sysQuotedStr(row["SITEQP"].ToString());
+                            string sSQLUpd_U_SIT = "UPDATE U_SIT SET SITLEQ = " + cStrings.sysQuotedStr(row["SITLEQ"].ToString()) + ", SITDSC = " + cStrings.sysQuotedStr(row["SITDSC"].ToString()) + ", SITEQP = " + cStrings.sysQuotedStr(row["SITEQP"].ToString());
                             sSQLUpd_U_SIT += ", SITEDS = " + cStrings.sysQuotedStr(row["SITEDS"].ToString()) + ", SITESN = " + cStrings.sysQuotedStr(row["SITESN"].ToString()) + ", SITDTI = " + cStrings.sysQuotedStr(row["SITDTI"].ToString());
                             sSQLUpd_U_SIT += ", SITHRI = " + cStrings.sysQuotedStr(row["SITHRI"].ToString()) + ", SITDTF = " + cStrings.sysQuotedStr(row["SITDTF"].ToString()) + ", SITHRF = " + cStrings.sysQuotedStr(row["SITHRF"].ToString());
                             sSQLUpd_U_SIT += ", SITRLI = " + cStrings.sysQuotedStr(row["SITRLI"].ToString()) + ", SITSU1 = " + cStrings.sysQuotedStr(row["SITSU1"].ToString()) + ", SITSU2 = " + cStrings.sysQuotedStr(row["SITSU2"].ToString());
@@ -319,8 +318,7 @@ namespace MivaLin
                     }
                 }
 
-                string sFicheiro = "";
-                sFicheiro = dtSRV["SRVEXR"].ToString() + "_" + dtSRV["SRVSER"].ToString() + "_" + dtSRV["SRVNDC"].ToString() + "_*";
+                string sFicheiro = dtSRV["SRVEXR"].ToString() + "_" + dtSRV["SRVSER"].ToString() + "_" + dtSRV["SRVNDC"].ToString() + "_*";
                 if (!processaAnexos(Directory.GetFiles(cDatabase.SyncroPath + "\\TR" + iTerminal.ToString("D4") + "\\ToPC\\", sFicheiro), dtSRV, out sMsg)) { throw new Exception(sMsg); }
                 sFicheiro = "SRV-" + dtSRV["SRVEXR"].ToString() + "_" + dtSRV["SRVSER"].ToString() + "_" + dtSRV["SRVNDC"].ToString() + "_Sig1*";
                 if (!processaAnexos(Directory.GetFiles(cDatabase.SyncroPath + "\\TR" + iTerminal.ToString("D4") + "\\ToPC\\", sFicheiro), dtSRV, out sMsg)) { throw new Exception(sMsg); }
