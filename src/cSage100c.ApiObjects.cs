@@ -72,18 +72,18 @@ namespace MivaLin
                     string sERPSRV = dtERPConn.Rows[0][1].ToString();
                     string sERPDBN = dtERPConn.Rows[0][2].ToString();
                     string sERPUSR = dtERPConn.Rows[0][3].ToString();
-                    string sERPODBC = dtERPConn.Rows[0][4].ToString();
+                    string sERPPWDStored = dtERPConn.Rows[0][4].ToString();
                     // A stored password that starts with "ENCRYPTED:" has that prefix stripped and
                     // the rest decrypted; any other value is used as the plain password.
-                    if (MSSDUtils.cStrings.sysLeft(sERPODBC, "ENCRYPTED:".Length) == "ENCRYPTED:")
+                    if (MSSDUtils.cStrings.sysLeft(sERPPWDStored, "ENCRYPTED:".Length) == "ENCRYPTED:")
                     {
-                        sERPODBC = MSSDUtils.cStrings.sysMiddle(sERPODBC, "ENCRYPTED:".Length);
+                        sERPPWDStored = MSSDUtils.cStrings.sysMiddle(sERPPWDStored, "ENCRYPTED:".Length);
                         // sMsg is also written here, so a decryption message will make the method
                         // report failure.
-                        MSSDUtils.cEncryption.Decrypt_LORREVEX(sERPODBC, LORREVEXDatabase.cDatabase.sEncryptionPassword, "<ENCRYPTION_KEY>", out sERPPWD, out sMsg);
+                        MSSDUtils.cEncryption.Decrypt_LORREVEX(sERPPWDStored, LORREVEXDatabase.cDatabase.sEncryptionPassword, "<ENCRYPTION_KEY>", out sERPPWD, out sMsg);
                     }
                     else
-                        sERPPWD = sERPODBC;
+                        sERPPWD = sERPPWDStored;
 
                     foreach (string sFile in files)
                     {

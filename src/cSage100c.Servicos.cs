@@ -138,11 +138,11 @@ namespace MivaLin
 
                                     if (sMsg != "") { throw new Exception("ERRO: Materiais não inseridos: " + sMsg); }
 
-                                    DataTable dt1 = cDatabase.ERP_RunQryWithResult("SELECT * FROM Artigos WITH (nolock) WHERE CODIGO=" + cStrings.sysQuotedStr(line["SMTART"].ToString()), out sMsg);
-                                    if (dt1 == null || dt1.Rows.Count == 0) { throw new Exception(string.Format("Artigo {0} na existe no Sage!", line["SMTART"].ToString())); }
-                                    string sART = dt1.Rows[0]["ARTOUDES"].ToString();
-                                    string sTipoMao = dt1.Rows[0]["TAXA"].ToString();
-                                    string sDescricao = dt1.Rows[0]["NOME"].ToString();
+                                    DataTable dtArtigo = cDatabase.ERP_RunQryWithResult("SELECT * FROM Artigos WITH (nolock) WHERE CODIGO=" + cStrings.sysQuotedStr(line["SMTART"].ToString()), out sMsg);
+                                    if (dtArtigo == null || dtArtigo.Rows.Count == 0) { throw new Exception(string.Format("Artigo {0} na existe no Sage!", line["SMTART"].ToString())); }
+                                    string sART = dtArtigo.Rows[0]["ARTOUDES"].ToString();
+                                    string sTipoMao = dtArtigo.Rows[0]["TAXA"].ToString();
+                                    string sDescricao = dtArtigo.Rows[0]["NOME"].ToString();
 
                                     if (line["SMTART"].ToString() == sCodTecNormal) // Deslocacao Técnica
                                     {
@@ -172,12 +172,12 @@ namespace MivaLin
 
                                         if (cConversions.sysStringToInt(line["SMTLEQ"].ToString()) != 0)
                                         {
-                                            string iUltimaLinha = cDatabase.ERP_RunQryWithResult(string.Format("select (ISNULL(MAX(NUMLINHA),0) + 1) from docoblin WITH (nolock) where tpdocum={0} and serie = {1} and nnumdoc = {2} and ANO=Year({3})", cStrings.sysQuotedStr(sEXR), cStrings.sysQuotedStr(sSER), cConversions.sysStringToInt(line["SMTNDC"].ToString()), cStrings.sysQuotedStr(dtSRV["SRVDTR"].ToString())), out sMsg).Rows[0][0].ToString();
-                                            DataTable dt2 = cDatabase.ERP_RunQryWithResult("select CASE Artigos.IVA WHEN 1 THEN rgiva.TX1 WHEN 2 THEN rgiva.TX2 WHEN 3 THEN rgiva.TX3 WHEN 4 THEN rgiva.TX4 END as taxaIva from artigos, rgiva, clientes WITH (nolock) where rgiva.codigo = clientes.regiva and artigos.codigo = " + cStrings.sysQuotedStr(line["SMTART"].ToString()) + " and clientes.codigo = " + cStrings.sysQuotedStr(dtSRV["SRVCLI"].ToString()), out sMsg);
+                                            string sUltimaLinha = cDatabase.ERP_RunQryWithResult(string.Format("select (ISNULL(MAX(NUMLINHA),0) + 1) from docoblin WITH (nolock) where tpdocum={0} and serie = {1} and nnumdoc = {2} and ANO=Year({3})", cStrings.sysQuotedStr(sEXR), cStrings.sysQuotedStr(sSER), cConversions.sysStringToInt(line["SMTNDC"].ToString()), cStrings.sysQuotedStr(dtSRV["SRVDTR"].ToString())), out sMsg).Rows[0][0].ToString();
+                                            DataTable dtIva = cDatabase.ERP_RunQryWithResult("select CASE Artigos.IVA WHEN 1 THEN rgiva.TX1 WHEN 2 THEN rgiva.TX2 WHEN 3 THEN rgiva.TX3 WHEN 4 THEN rgiva.TX4 END as taxaIva from artigos, rgiva, clientes WITH (nolock) where rgiva.codigo = clientes.regiva and artigos.codigo = " + cStrings.sysQuotedStr(line["SMTART"].ToString()) + " and clientes.codigo = " + cStrings.sysQuotedStr(dtSRV["SRVCLI"].ToString()), out sMsg);
 
-                                            if (dt2 != null && dt2.Rows.Count > 0)
+                                            if (dtIva != null && dtIva.Rows.Count > 0)
                                             {
-                                                dIvaCliente = cConversions.sysStringToDouble(dt2.Rows[0][0].ToString());
+                                                dIvaCliente = cConversions.sysStringToDouble(dtIva.Rows[0][0].ToString());
                                             }
                                             else
                                             {
@@ -187,7 +187,7 @@ namespace MivaLin
                                             sDocObLin = sSQLDocObLin;
 
                                             decimal dSMTTD = pCalDesc(line["SMTTD1"].ToString() + "+" + line["SMTTD2"].ToString() + "+" + line["SMTTD3"].ToString() + "+" + line["SMTTD4"].ToString());
-                                            sERB2 = "(" + cStrings.sysQuotedStr(sEXR) + "," + cConversions.sysStringToInt(line["SMTNDC"].ToString()) + "," + iUltimaLinha + ", 3," + cStrings.sysQuotedStr(line["SMTART"].ToString()) + "," + cStrings.sysQuotedStr(sDescricao) + "," + cStrings.sysQuotedStr(line["SMTPUN"].ToString().Replace(",", ".")) + "," + TipoMao + ",";
+                                            sERB2 = "(" + cStrings.sysQuotedStr(sEXR) + "," + cConversions.sysStringToInt(line["SMTNDC"].ToString()) + "," + sUltimaLinha + ", 3," + cStrings.sysQuotedStr(line["SMTART"].ToString()) + "," + cStrings.sysQuotedStr(sDescricao) + "," + cStrings.sysQuotedStr(line["SMTPUN"].ToString().Replace(",", ".")) + "," + TipoMao + ",";
                                             sERB2 += cStrings.sysQuotedStr(line["SMTQTD"].ToString().Replace(",", ".")) + "," + cStrings.sysQuotedStr(dcusto.ToString().Replace(",", ".")) + "," + cStrings.sysQuotedStr(dSMTTD.ToString().Replace(",", ".")) + ",0,";
                                             sERB2 += cStrings.sysQuotedStr(dIvaCliente.ToString().Replace(",", ".")) + "," + cStrings.sysQuotedStr(sSER) + ",'0','0',Year(" + cStrings.sysQuotedStr(dtSRV["SRVDTR"].ToString()) + "),'','0.0',0,2,";
                                             sERB2 += cStrings.sysQuotedStr(drCurrentSalesman["USRSeccao"].ToString()) + ",''," + cStrings.sysQuotedStr(sSQLData) + "," + cStrings.sysQuotedStr(drCurrentSalesman["USRTECNICO"].ToString()) + "," + cStrings.sysQuotedStr(sTecnico) + ",0,0,0,'','1.0',";
@@ -204,12 +204,12 @@ namespace MivaLin
                                         double dcusto = 0;
                                         if (cConversions.sysStringToInt(line["SMTLEQ"].ToString()) != 0)
                                         {
-                                            string iUltimaLinha = cDatabase.ERP_RunQryWithResult(string.Format("select (ISNULL(MAX(NUMLINHA),0) + 1) from docoblin WITH (nolock) where tpdocum={0} and serie = {1} and nnumdoc = {2} and ANO=Year({3})", cStrings.sysQuotedStr(sEXR), cStrings.sysQuotedStr(sSER), cConversions.sysStringToInt(line["SMTNDC"].ToString()), cStrings.sysQuotedStr(dtSRV["SRVDTR"].ToString())), out sMsg).Rows[0][0].ToString();
-                                            DataTable dt2 = cDatabase.ERP_RunQryWithResult("select CASE Artigos.IVA WHEN 1 THEN rgiva.TX1 WHEN 2 THEN rgiva.TX2 WHEN 3 THEN rgiva.TX3 WHEN 4 THEN rgiva.TX4 END as taxaIva from artigos, rgiva, clientes WITH (nolock) where rgiva.codigo = clientes.regiva and artigos.codigo = " + cStrings.sysQuotedStr(line["SMTART"].ToString()) + " and clientes.codigo = " + cStrings.sysQuotedStr(dtSRV["SRVCLI"].ToString()), out sMsg);
+                                            string sUltimaLinha = cDatabase.ERP_RunQryWithResult(string.Format("select (ISNULL(MAX(NUMLINHA),0) + 1) from docoblin WITH (nolock) where tpdocum={0} and serie = {1} and nnumdoc = {2} and ANO=Year({3})", cStrings.sysQuotedStr(sEXR), cStrings.sysQuotedStr(sSER), cConversions.sysStringToInt(line["SMTNDC"].ToString()), cStrings.sysQuotedStr(dtSRV["SRVDTR"].ToString())), out sMsg).Rows[0][0].ToString();
+                                            DataTable dtIva = cDatabase.ERP_RunQryWithResult("select CASE Artigos.IVA WHEN 1 THEN rgiva.TX1 WHEN 2 THEN rgiva.TX2 WHEN 3 THEN rgiva.TX3 WHEN 4 THEN rgiva.TX4 END as taxaIva from artigos, rgiva, clientes WITH (nolock) where rgiva.codigo = clientes.regiva and artigos.codigo = " + cStrings.sysQuotedStr(line["SMTART"].ToString()) + " and clientes.codigo = " + cStrings.sysQuotedStr(dtSRV["SRVCLI"].ToString()), out sMsg);
 
-                                            if (dt2 != null && dt2.Rows.Count > 0)
+                                            if (dtIva != null && dtIva.Rows.Count > 0)
                                             {
-                                                dIvaCliente = cConversions.sysStringToDouble(dt2.Rows[0][0].ToString());
+                                                dIvaCliente = cConversions.sysStringToDouble(dtIva.Rows[0][0].ToString());
                                             }
                                             else
                                             {
@@ -219,7 +219,7 @@ namespace MivaLin
                                             sDocObLin = sSQLDocObLin;
 
                                             decimal dSMTTD = pCalDesc(line["SMTTD1"].ToString() + "+" + line["SMTTD2"].ToString() + "+" + line["SMTTD3"].ToString() + "+" + line["SMTTD4"].ToString());
-                                            sERB2 = "(" + cStrings.sysQuotedStr(sEXR) + "," + cConversions.sysStringToInt(line["SMTNDC"].ToString()) + "," + iUltimaLinha + ",2," + cStrings.sysQuotedStr(line["SMTART"].ToString()) + "," + cStrings.sysQuotedStr(sDescricao) + "," + cStrings.sysQuotedStr(line["SMTPUN"].ToString().Replace(",", ".")) + ",0,";
+                                            sERB2 = "(" + cStrings.sysQuotedStr(sEXR) + "," + cConversions.sysStringToInt(line["SMTNDC"].ToString()) + "," + sUltimaLinha + ",2," + cStrings.sysQuotedStr(line["SMTART"].ToString()) + "," + cStrings.sysQuotedStr(sDescricao) + "," + cStrings.sysQuotedStr(line["SMTPUN"].ToString().Replace(",", ".")) + ",0,";
                                             sERB2 += cStrings.sysQuotedStr(line["SMTQTD"].ToString().Replace(",", ".")) + "," + cStrings.sysQuotedStr(dcusto.ToString().Replace(",", ".")) + "," + cStrings.sysQuotedStr(dSMTTD.ToString().Replace(",", ".")) + ",0,";
                                             sERB2 += cStrings.sysQuotedStr(dIvaCliente.ToString().Replace(",", ".")) + "," + cStrings.sysQuotedStr(sSER) + ",'0','0',Year(" + cStrings.sysQuotedStr(dtSRV["SRVDTR"].ToString()) + "),'','0.0',0,2,";
                                             sERB2 += cStrings.sysQuotedStr(drCurrentSalesman["USRSeccao"].ToString()) + ",''," + cStrings.sysQuotedStr(sSQLData) + "," + cStrings.sysQuotedStr(drCurrentSalesman["USRTECNICO"].ToString()) + "," + cStrings.sysQuotedStr(sTecnico);
@@ -236,14 +236,14 @@ namespace MivaLin
 
                                         if (cConversions.sysStringToInt(line["SMTLEQ"].ToString()) != 0)
                                         {
-                                            string iUltimaLinha = cDatabase.ERP_RunQryWithResult(string.Format("select (ISNULL(MAX(NUMLINHA),0) + 1) from docoblin WITH (nolock) where tpdocum={0} and serie = {1} and nnumdoc = {2} and ANO=Year({3})", cStrings.sysQuotedStr(sEXR), cStrings.sysQuotedStr(sSER), cConversions.sysStringToInt(line["SMTNDC"].ToString()), cStrings.sysQuotedStr(dtSRV["SRVDTR"].ToString())), out sMsg).Rows[0][0].ToString();
+                                            string sUltimaLinha = cDatabase.ERP_RunQryWithResult(string.Format("select (ISNULL(MAX(NUMLINHA),0) + 1) from docoblin WITH (nolock) where tpdocum={0} and serie = {1} and nnumdoc = {2} and ANO=Year({3})", cStrings.sysQuotedStr(sEXR), cStrings.sysQuotedStr(sSER), cConversions.sysStringToInt(line["SMTNDC"].ToString()), cStrings.sysQuotedStr(dtSRV["SRVDTR"].ToString())), out sMsg).Rows[0][0].ToString();
 
-                                            DataTable dt3 = cDatabase.ERP_RunQryWithResult("select EXISTENC, VLREXIST from artarm WITH (nolock) where artigo = " + cStrings.sysQuotedStr(line["SMTART"].ToString()) + " and armazem = " + cStrings.sysQuotedStr(drCurrentSalesman["USRARMAZEM"].ToString()), out sMsg);
+                                            DataTable dtArtArm = cDatabase.ERP_RunQryWithResult("select EXISTENC, VLREXIST from artarm WITH (nolock) where artigo = " + cStrings.sysQuotedStr(line["SMTART"].ToString()) + " and armazem = " + cStrings.sysQuotedStr(drCurrentSalesman["USRARMAZEM"].ToString()), out sMsg);
 
-                                            if (dt3 != null && dt3.Rows.Count > 0)
+                                            if (dtArtArm != null && dtArtArm.Rows.Count > 0)
                                             {
-                                                double dvlex = cConversions.sysStringToDouble(dt3.Rows[0]["VLREXIST"].ToString());
-                                                dExis = cConversions.sysStringToDouble(dt3.Rows[0]["EXISTENC"].ToString());
+                                                double dvlex = cConversions.sysStringToDouble(dtArtArm.Rows[0]["VLREXIST"].ToString());
+                                                dExis = cConversions.sysStringToDouble(dtArtArm.Rows[0]["EXISTENC"].ToString());
                                                 dCusto = dExis == 0 ? 0 : dvlex / dExis * cConversions.sysStringToDouble(line["SMTQTD"].ToString());
                                             }
                                             else
@@ -251,11 +251,11 @@ namespace MivaLin
                                                 throw new Exception(string.Format("ERRO: Artigo {0} não existe na tabela ARTARM", line["SMTART"].ToString()));
                                             }
 
-                                            DataTable dt2 = cDatabase.ERP_RunQryWithResult("select CASE Artigos.IVA WHEN 1 THEN rgiva.TX1 WHEN 2 THEN rgiva.TX2 WHEN 3 THEN rgiva.TX3 WHEN 4 THEN rgiva.TX4 END as taxaIva from artigos, rgiva, clientes WITH (nolock) where rgiva.codigo = clientes.regiva and artigos.codigo = " + cStrings.sysQuotedStr(line["SMTART"].ToString()) + " and clientes.codigo = " + cStrings.sysQuotedStr(dtSRV["SRVCLI"].ToString()), out sMsg);
+                                            DataTable dtIva = cDatabase.ERP_RunQryWithResult("select CASE Artigos.IVA WHEN 1 THEN rgiva.TX1 WHEN 2 THEN rgiva.TX2 WHEN 3 THEN rgiva.TX3 WHEN 4 THEN rgiva.TX4 END as taxaIva from artigos, rgiva, clientes WITH (nolock) where rgiva.codigo = clientes.regiva and artigos.codigo = " + cStrings.sysQuotedStr(line["SMTART"].ToString()) + " and clientes.codigo = " + cStrings.sysQuotedStr(dtSRV["SRVCLI"].ToString()), out sMsg);
 
-                                            if (dt2 != null && dt2.Rows.Count > 0)
+                                            if (dtIva != null && dtIva.Rows.Count > 0)
                                             {
-                                                dIvaCliente = cConversions.sysStringToDouble(dt2.Rows[0][0].ToString());
+                                                dIvaCliente = cConversions.sysStringToDouble(dtIva.Rows[0][0].ToString());
                                             }
                                             else
                                             {
@@ -265,7 +265,7 @@ namespace MivaLin
                                             sDocObLin = sSQLDocObLin;
 
                                             decimal dSMTTD = pCalDesc(line["SMTTD1"].ToString() + "+" + line["SMTTD2"].ToString() + "+" + line["SMTTD3"].ToString() + "+" + line["SMTTD4"].ToString());
-                                            sERB2 = "(" + cStrings.sysQuotedStr(sEXR) + "," + cConversions.sysStringToInt(line["SMTNDC"].ToString()) + "," + iUltimaLinha + ",1," + cStrings.sysQuotedStr(line["SMTART"].ToString()) + "," + cStrings.sysQuotedStr(sDescricao) + "," + cStrings.sysQuotedStr(line["SMTPUN"].ToString().Replace(",", ".")) + ",0,";
+                                            sERB2 = "(" + cStrings.sysQuotedStr(sEXR) + "," + cConversions.sysStringToInt(line["SMTNDC"].ToString()) + "," + sUltimaLinha + ",1," + cStrings.sysQuotedStr(line["SMTART"].ToString()) + "," + cStrings.sysQuotedStr(sDescricao) + "," + cStrings.sysQuotedStr(line["SMTPUN"].ToString().Replace(",", ".")) + ",0,";
                                             sERB2 += cStrings.sysQuotedStr(line["SMTQTD"].ToString().Replace(",", ".")) + "," + cStrings.sysQuotedStr(dPrUnit.ToString().Replace(",", ".")) + "," + cStrings.sysQuotedStr(dSMTTD.ToString().Replace(",", ".")) + ",0," + cStrings.sysQuotedStr(dIvaCliente.ToString().Replace(",", ".")) + ",";
                                             sERB2 += cStrings.sysQuotedStr(sSER) + ",'0','0',Year(" + cStrings.sysQuotedStr(dtSRV["SRVDTR"].ToString()) + "),''," + cStrings.sysQuotedStr(dCusto.ToString().Replace(",", ".")) + ",0,2," + cStrings.sysQuotedStr(drCurrentSalesman["USRSeccao"].ToString());
                                             sERB2 += "," + cStrings.sysQuotedStr(drCurrentSalesman["USRARMAZEM"].ToString()) + "," + cStrings.sysQuotedStr(sSQLData) + "," + cStrings.sysQuotedStr(drCurrentSalesman["USRTECNICO"].ToString()) + "," + cStrings.sysQuotedStr(sTecnico) + ",0,0,0," + cStrings.sysQuotedStr(line["SMTUND"].ToString()) + ",'1.0'," + iSM + ",2,'0.0','0.0',0,0,'','','')";
